@@ -444,7 +444,7 @@ static class ReportBuilder
 
     // ---- small formatting helpers
 
-    static string Hms(double seconds)
+    internal static string Hms(double seconds)
     {
         var ts = TimeSpan.FromSeconds(Math.Max(0, seconds));
         // Hours are taken from TotalHours so that runs of 24 hours or more do not wrap. For
@@ -454,7 +454,7 @@ static class ReportBuilder
             : ts.ToString(@"m\:ss");
     }
 
-    static string Bytes(double bytes)
+    internal static string Bytes(double bytes)
     {
         string[] units = { "B", "kB", "MB", "GB", "TB" };
         int u = 0;
@@ -467,14 +467,14 @@ static class ReportBuilder
     /// Axis labels carry fewer decimals as values grow. For example, 160 shows as "160", 12.5 as
     /// "12.5" and 1.25 as "1.25".
     /// </summary>
-    static string Axis(double v) => v >= 100 ? Num(v, "0") : v >= 10 ? Num(v, "0.#") : Num(v);
+    internal static string Axis(double v) => v >= 100 ? Num(v, "0") : v >= 10 ? Num(v, "0.#") : Num(v);
 
     /// <summary>
     /// Multipliers are tried in order within one decade, so the axis top is the smallest step at or
     /// above the value.
     /// </summary>
     static readonly double[] NiceSteps = new double[] { 1, 1.2, 1.6, 2, 2.4, 3.2, 4, 6, 8, 10 };
-    static double NiceCeil(double v)
+    internal static double NiceCeil(double v)
     {
         // Empty or all-zero data still gets a scale of 0–1 instead of taking a log of zero.
         if (v <= 0) return 1;
