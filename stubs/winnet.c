@@ -188,6 +188,15 @@ DWORD WNetGetConnectionW(const wchar16 *local_name, wchar16 *remote_name, DWORD 
 
 /* ---- netapi32.dll ---- */
 
+/* A sub-folder of the host folder, other than . and .. */
+static int is_share(const char *host, const char *name)
+{
+    char path[4096];
+    if (strcmp(name, ".") == 0 || strcmp(name, "..") == 0) return 0;
+    snprintf(path, sizeof path, "%s/%s", host, name);
+    return is_folder(path);
+}
+
 /* Level 1 only: the sub-folders of /host as disk shares, in one block that NetApiBufferFree frees. */
 DWORD NetShareEnum(const wchar16 *server, DWORD level, unsigned char **buffer, DWORD max_length,
                    DWORD *entries_read, DWORD *total_entries, DWORD *resume_handle)
@@ -205,11 +214,8 @@ DWORD NetShareEnum(const wchar16 *server, DWORD level, unsigned char **buffer, D
     /* First pass: count the folders and the room their names need. */
     size_t count = 0, chars = 0;
     struct dirent *entry;
-    char path[4096];
     while ((entry = readdir(dir)) != NULL) {
-        if (strcmp(entry->d_name, ".") == 0 || strcmp(entry->d_name, "..") == 0) continue;
-        snprintf(path, sizeof path, "%s/%s", host, entry->d_name);
-        if (!is_folder(path)) continue;
+        if (!is_share(host, entry->d_name)) continue;
         count++;
         chars += strlen(entry->d_name) + 2;
     }
@@ -222,9 +228,7 @@ DWORD NetShareEnum(const wchar16 *server, DWORD level, unsigned char **buffer, D
     rewinddir(dir);
     size_t n = 0;
     while (n < count && (entry = readdir(dir)) != NULL) {
-        if (strcmp(entry->d_name, ".") == 0 || strcmp(entry->d_name, "..") == 0) continue;
-        snprintf(path, sizeof path, "%s/%s", host, entry->d_name);
-        if (!is_folder(path)) continue;
+        if (!is_share(host, entry->d_name)) continue;
         infos[n].shi1_netname = text;
         infos[n].shi1_type = STYPE_DISKTREE;
         infos[n].shi1_remark = empty;
