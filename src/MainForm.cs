@@ -567,6 +567,12 @@ namespace LanTester
                 catch (Exception ex)
                 {
                     error = ex.Message;
+                    // A sign-in that worked is closed again when the engine start fails.
+                    if (_connectedShare != null)
+                    {
+                        NetShare.Disconnect(_connectedShare);
+                        _connectedShare = null;
+                    }
                 }
                 // Runs on both success and failure. OnStarted tells them apart by whether error is
                 // null.
@@ -837,7 +843,9 @@ namespace LanTester
             drops.Text = _dropouts == 0 ? "0" : _dropouts + "  (max " + _worstDropout.ToString("0.0") + " s)";
             drops.ForeColor = _dropouts > 0 ? Color.FromArgb(0xC0, 0x39, 0x2B) : Color.FromArgb(0x1E, 0x22, 0x28);
 
-            SetStat("Elapsed", TimeSpan.FromSeconds(t).ToString(@"hh\:mm\:ss"));
+            var elapsed = TimeSpan.FromSeconds(t);
+            // Hours come from TotalHours so that a run of a day or more does not start again at 00.
+            SetStat("Elapsed", ((int)elapsed.TotalHours).ToString("00") + elapsed.ToString(@"\:mm\:ss"));
         }
 
         // ------------------------------------------------------------ report

@@ -98,4 +98,48 @@ public class MainFormTests
             Directory.Delete(folder, true);
         }
     }
+
+    [Fact]
+    public void AStartThatFailsAfterSignInDisconnectsTheShare()
+    {
+        string host = "lantester-" + Guid.NewGuid().ToString("N").Substring(0, 12);
+        Directory.CreateDirectory("/" + host + "/empty");
+        Environment.SetEnvironmentVariable("WINNET_USER", "tester");
+        Environment.SetEnvironmentVariable("WINNET_PASSWORD", "secret");
+        // Closes the "start failed" message box.
+        var closeDialogs = new Timer { Interval = 200 };
+        closeDialogs.Tick += (s, e) =>
+        {
+            foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => !(f is MainForm)).ToList()) dialog.Close();
+        };
+        try
+        {
+            using var form = new MainForm();
+            form.Show();
+            Field<TextBox>(form, "_txtPath").Text = @"\\" + host + @"\empty";
+            Field<TextBox>(form, "_txtUser").Text = "tester";
+            Field<TextBox>(form, "_txtPass").Text = "secret";
+            closeDialogs.Start();
+
+            Field<Button>(form, "_btnStart").PerformClick();
+            PumpUntil(() => Field<Button>(form, "_btnStart").Enabled, 10000);
+
+            Assert.Equal("Start failed.", Field<Label>(form, "_lblStatus").Text);
+            Assert.Null(Field<string>(form, "_connectedShare"));
+        }
+        finally
+        {
+            closeDialogs.Dispose();
+            Directory.Delete("/" + host, true);
+        }
+    }
+
+    [Fact]
+    public void ElapsedKeepsCountingPastADay()
+    {
+        using var form = new MainForm();
+        typeof(MainForm).GetMethod("UpdateStats", BindingFlags.NonPublic | BindingFlags.Instance)
+            .Invoke(form, new object[] { 90061.0, 0.0 });
+        Assert.Equal("25:01:01", Field<Dictionary<string, Label>>(form, "_stats")["Elapsed"].Text);
+    }
 }
