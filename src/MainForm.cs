@@ -901,7 +901,7 @@ namespace LanTester
 
                 try
                 {
-                    ReportBuilder.MainFormVersion = VersionText;
+                    ReportBuilder.AppVersion = VersionText;
                     ReportBuilder.AppCopyright = Copyright;
                     // UTF-8 without a byte order mark.
                     File.WriteAllText(dialog.FileName, ReportBuilder.Build(data), new UTF8Encoding(false));

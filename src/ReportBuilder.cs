@@ -23,7 +23,7 @@ static class ReportBuilder
     const double PlotH = H - PadT - PadB;      // 256
 
     /// <summary>Version string; set by the caller.</summary>
-    public static string MainFormVersion = "v.1.0.0";
+    public static string AppVersion = "v.1.0.0";
     public static string AppCopyright = "(C) SOLTAVEX.NET";
     public const string AppSite = "soltavex.net";
 
@@ -222,7 +222,7 @@ static class ReportBuilder
 
     static void AppendFooter(StringBuilder sb, ReportData d)
     {
-        sb.Append("<footer class=\"foot\"><span>LANtester ").Append(Esc(MainFormVersion)).Append("</span><span>Generated ")
+        sb.Append("<footer class=\"foot\"><span>LANtester ").Append(Esc(AppVersion)).Append("</span><span>Generated ")
           .Append(DateTime.Now.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture))
           .Append("</span><span><a href=\"https://").Append(AppSite).Append("\">")
           .Append(Esc(AppCopyright)).Append("</a></span></footer>\n");
