@@ -252,9 +252,9 @@ static class ReportBuilder
           .Append(Esc(subtitle)).Append("</p></div>\n");
         sb.Append("  <div class=\"plot\" data-chart=\"").Append(id).Append("\" data-dur=\"").Append(Num(duration, "0.###"))
           .Append("\" data-unit=\"").Append(unit).Append("\">\n");
-        // The viewBox must match W and H, since every coordinate here and in the script assumes a
-        // 1000 × 300 user space.
-        sb.Append("    <svg viewBox=\"0 0 1000 300\" role=\"img\" aria-label=\"").Append(Esc(title)).Append(" over time\">\n");
+        // The viewBox is W × H, the user space that every coordinate here and in the script
+        // assumes.
+        sb.Append("    <svg viewBox=\"0 0 ").Append(Num(W)).Append(' ').Append(Num(H)).Append("\" role=\"img\" aria-label=\"").Append(Esc(title)).Append(" over time\">\n");
 
         // Gridlines and Y-axis labels
         for (int i = 0; i <= 4; i++)
