@@ -280,9 +280,9 @@ static class ReportBuilder
 
         // Dropout / anomaly bands behind the data
         if (dropoutBands != null)
-            foreach (var (a, bb) in dropoutBands)
+            foreach (var (start, end) in dropoutBands)
             {
-                double x1 = X(a, duration), x2 = X(bb, duration);
+                double x1 = X(start, duration), x2 = X(end, duration);
                 // Each band is at least 3 user units wide so a very short dropout stays visible on
                 // a long run.
                 if (x2 - x1 < 3) x2 = x1 + 3;
